@@ -32,13 +32,11 @@ namespace MobileHotspot.Tests
         {
             LogDirectory = Path.Combine(Path.GetTempPath(), "hotspot-" + Guid.NewGuid().ToString("N"));
             listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             process.StartInfo.EnvironmentVariables["HOTSPOT_STANDIN_NETWORK"] = network;
             // A run with too few arguments logs under the application data folder.
             process.StartInfo.EnvironmentVariables["XDG_CONFIG_HOME"] = LogDirectory;
         }
 
-        public int Port { get; private set; }
         public string LogDirectory { get; private set; }
 
         public string Output
@@ -68,12 +66,13 @@ namespace MobileHotspot.Tests
         public static HotspotRun Launch(string network = "online", bool listen = true)
         {
             var run = new HotspotRun(network);
+            string port = ((IPEndPoint)run.listener.LocalEndpoint).Port.ToString();
             if (!listen)
             {
                 run.listener.Stop();
             }
 
-            run.Start(run.Port.ToString(), LaunchCode(Password), Ssid, Password, Base64(run.LogDirectory));
+            run.Start(port, LaunchCode(Password), Ssid, Password, Base64(run.LogDirectory));
             return run;
         }
 
@@ -98,13 +97,15 @@ namespace MobileHotspot.Tests
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
         }
 
-        public void Accept()
+        /// <summary>Waits for the program to connect and report that the hotspot is on.</summary>
+        public void AcceptSuccess()
         {
             var accept = listener.AcceptTcpClientAsync();
             Assert.True(accept.Wait(Timeout), "the program did not connect to the controller.");
             controller = accept.Result;
             fromProgram = new StreamReader(controller.GetStream(), Encoding.UTF8);
             toProgram = new StreamWriter(controller.GetStream(), new UTF8Encoding(false)) { AutoFlush = true };
+            Assert.Equal("success", Receive());
         }
 
         public string Receive()

@@ -12,8 +12,7 @@ namespace MobileHotspot.Tests
         {
             using (var run = HotspotRun.Launch())
             {
-                run.Accept();
-                Assert.Equal("success", run.Receive());
+                run.AcceptSuccess();
                 Assert.True(File.Exists(Path.Combine(run.LogDirectory, "dorsatix_hotspot.log")));
                 Assert.True(run.WaitFor(() => run.Output, "SSID=Office, passphrase=secret99,"));
             }
@@ -24,8 +23,7 @@ namespace MobileHotspot.Tests
         {
             using (var run = HotspotRun.Launch())
             {
-                run.Accept();
-                Assert.Equal("success", run.Receive());
+                run.AcceptSuccess();
                 run.Send("keepalive");
                 Assert.Equal("keepalive", run.Receive());
             }
@@ -36,8 +34,7 @@ namespace MobileHotspot.Tests
         {
             using (var run = HotspotRun.Launch())
             {
-                run.Accept();
-                Assert.Equal("success", run.Receive());
+                run.AcceptSuccess();
                 run.Send("@@Net##pa##ss");
                 Assert.True(run.WaitFor(() => run.Output, "SSID=Net, passphrase=pa##ss,"));
                 run.Send("@@Solo");
@@ -50,8 +47,7 @@ namespace MobileHotspot.Tests
         {
             using (var run = HotspotRun.Launch())
             {
-                run.Accept();
-                Assert.Equal("success", run.Receive());
+                run.AcceptSuccess();
                 run.Send("exit");
                 Assert.Equal(0, run.WaitForExit());
                 Assert.True(run.WaitFor(() => run.Output, "hotspot stopped."));
@@ -63,8 +59,7 @@ namespace MobileHotspot.Tests
         {
             using (var run = HotspotRun.Launch())
             {
-                run.Accept();
-                Assert.Equal("success", run.Receive());
+                run.AcceptSuccess();
                 run.CloseController();
                 Assert.Equal(8, run.WaitForExit());
                 Assert.True(run.WaitFor(() => run.Output, "hotspot stopped."));
@@ -111,8 +106,7 @@ namespace MobileHotspot.Tests
                 Assert.True(run.WaitFor(() => run.Log, "no active connection profile."));
                 var stopwatch = Stopwatch.StartNew();
                 run.Command("network online");
-                run.Accept();
-                Assert.Equal("success", run.Receive());
+                run.AcceptSuccess();
                 Assert.InRange(stopwatch.ElapsedMilliseconds, 0, 10000);
             }
         }
@@ -133,8 +127,7 @@ namespace MobileHotspot.Tests
         {
             using (var run = HotspotRun.Launch())
             {
-                run.Accept();
-                Assert.Equal("success", run.Receive());
+                run.AcceptSuccess();
                 run.Command("hotspot off");
                 Assert.Equal("success", run.Receive());
             }
@@ -145,8 +138,7 @@ namespace MobileHotspot.Tests
         {
             using (var run = HotspotRun.Launch())
             {
-                run.Accept();
-                Assert.Equal("success", run.Receive());
+                run.AcceptSuccess();
                 run.Command("hotspot unknown");
                 Assert.Equal("success", run.Receive());
                 string stopThenStart = string.Join(Environment.NewLine,
