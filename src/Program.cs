@@ -40,6 +40,7 @@ namespace MobileHotspot
         private static bool networkStatusHandlerRegistered;
         private static TcpClientWrapper tcpClient;
         private static HotspotManager hotspotManager;
+        private static string accessPointPassword;
 
         private static async Task<int> Main(string[] args)
         {
@@ -139,6 +140,7 @@ namespace MobileHotspot
                 return ERR_INVALID_CONS;
             }
 
+            accessPointPassword = args[3];
             tcpClient = new TcpClientWrapper();
             tcpClient.StatusChanged += OnTcpStatusChanged;
             tcpClient.MessageReceived += OnMessageReceivedAsync;
@@ -445,15 +447,16 @@ namespace MobileHotspot
             {
                 // Every "@@" is removed, then the text is split at the first "##" only. For
                 // example, "@@Net##pa##ss" gives SSID "Net" and password "pa##ss". Without "##"
-                // the whole text becomes the SSID and the fixed default password is used.
+                // the whole text becomes the SSID and the current password is kept.
                 string[] values = message.Replace("@@", string.Empty).Split(new[] { "##" }, 2, StringSplitOptions.None);
                 string ssid = values[0];
-                // The default is used only when no "##" separator is present. An empty text after
-                // "##" is passed through unchanged.
-                string password = values.Length == 2 ? values[1] : "12345678";
+                // The current password is kept only when no "##" separator is present. An empty
+                // text after "##" is passed through unchanged.
+                string password = values.Length == 2 ? values[1] : accessPointPassword;
                 try
                 {
                     await hotspotManager.ConfigureSsidAndPasswordAsync(ssid, password);
+                    accessPointPassword = password;
                 }
                 catch (Exception ex)
                 {

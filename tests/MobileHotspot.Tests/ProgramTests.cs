@@ -35,10 +35,12 @@ namespace MobileHotspot.Tests
             using (var run = HotspotRun.Launch())
             {
                 run.AcceptSuccess();
+                run.Send("@@Solo");
+                Assert.True(run.WaitFor(() => run.Output, "SSID=Solo, passphrase=secret99,"));
                 run.Send("@@Net##pa##ss");
                 Assert.True(run.WaitFor(() => run.Output, "SSID=Net, passphrase=pa##ss,"));
-                run.Send("@@Solo");
-                Assert.True(run.WaitFor(() => run.Output, "SSID=Solo, passphrase=12345678,"));
+                run.Send("@@Again");
+                Assert.True(run.WaitFor(() => run.Output, "SSID=Again, passphrase=pa##ss,"));
             }
         }
 
