@@ -19,7 +19,6 @@ namespace Windows.Networking
         internal static readonly ConnectionProfile Profile = new ConnectionProfile();
 
         private static volatile string network;
-        private static volatile NetworkOperatorTetheringAccessPointConfiguration configuration;
         private static int hotspotState = (int)TetheringOperationalState.Off;
 
         static StandInDevice()
@@ -43,7 +42,6 @@ namespace Windows.Networking
 
         internal static void Configure(NetworkOperatorTetheringAccessPointConfiguration value)
         {
-            configuration = value;
             Console.WriteLine("stand-in: access point configured: SSID=" + value.Ssid
                 + ", passphrase=" + value.Passphrase + ", band=" + value.Band + ".");
         }
