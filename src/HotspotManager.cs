@@ -18,7 +18,7 @@ namespace MobileHotspot
 
         public static async Task<HotspotManager> CreateAsync(string ssid, string passphrase)
         {
-            var profile = await SelectBestProfile();
+            var profile = await SelectBestProfileAsync();
             return await CreateAsync(profile, ssid, passphrase);
         }
 
@@ -168,7 +168,7 @@ namespace MobileHotspot
         /// unrestricted network, then anything connected. Within the first tier that matches, the
         /// profile with the most signal bars wins.
         /// </summary>
-        private static async Task<ConnectionProfile> SelectBestProfile()
+        private static async Task<ConnectionProfile> SelectBestProfileAsync()
         {
             AppLog.Write("selecting the best network profile.");
 
